@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace SampleLib.Api;
+
+/// <summary>
+/// Thread-safe registry of greeters.
+/// </summary>
+public static class Greeters
+{
+    /// <summary>
+    /// Every access locks this list, and All hands out an array copy so callers can enumerate while
+    /// others register.
+    /// </summary>
+    private static readonly List<IGreeter> All_ = new();
+
+    public static void Register(IGreeter greeter) { lock (All_) { All_.Add(greeter); } }
+    public static IReadOnlyList<IGreeter> All { get { lock (All_) { return All_.ToArray(); } } }
+}
