@@ -11,8 +11,8 @@ public static class Greeters
     /// Every access locks this list, and All hands out an array copy so callers can enumerate while
     /// others register.
     /// </summary>
-    private static readonly List<IGreeter> All_ = new();
+    private static readonly List<IGreeter> _all = new();
 
-    public static void Register(IGreeter greeter) { lock (All_) { All_.Add(greeter); } }
-    public static IReadOnlyList<IGreeter> All { get { lock (All_) { return All_.ToArray(); } } }
+    public static void Register(IGreeter greeter) { lock (_all) { _all.Add(greeter); } }
+    public static IReadOnlyList<IGreeter> All { get { lock (_all) { return _all.ToArray(); } } }
 }
