@@ -34,9 +34,7 @@ public sealed class SampleTestsMod : Mod
     {
         Assert.Equal("sample-tests", Context.Info.Id);
 
-        // ReSharper disable once ReplaceWithSingleCallToAny
         Assert.True(Context.Info.Dependencies.Any(d => d.Id == "sample-lib" && d.VersionRange == "^1.2" && !d.Optional));
-        // ReSharper disable once ReplaceWithSingleCallToAny
         Assert.True(Context.Info.Dependencies.Any(d => d.Id == "sample-consumer" && d.Optional));
         Assert.Equal(ModSide.Both, Context.Info.Side);
     }
