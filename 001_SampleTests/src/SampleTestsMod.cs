@@ -117,7 +117,7 @@ public sealed class SampleTestsMod : Mod
         Assert.True(Lifecycle.ModsLoaded);
         Assert.Equal(ServerPhase.Running, Lifecycle.Phase);
         // A step of zero means the start step was never recorded.
-        Assert.True(Lifecycle.StartedAtStep != 0UL);
+        Assert.True(Lifecycle.StartedAtStep != 0);
     }
 
     // -- Diagnostics: a mod that could not load (or be loaded) is still in the list with why --
