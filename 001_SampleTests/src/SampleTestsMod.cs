@@ -126,8 +126,7 @@ public sealed class SampleTestsMod : Mod
     public void Resolver_rejections_are_visible()
     {
         // The fixture ships mods that are meant not to load: a dependency cycle, and a side mismatch.
-        var list = Mods.All;
-        foreach (var mod in list.Where(e => !e.IsLoaded))
+        foreach (var mod in Mods.All.Where(e => !e.IsLoaded))
             Context.Log.Info($"  not loaded: {mod.Id} [{mod.State}] {mod.Error}");
 
         // These fixture mods may be absent, so each check runs only when the mod is found.
